@@ -47,7 +47,14 @@ namespace Installer
             var file = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             if (!file.HasFile)
             {
-                File.WriteAllBytes(file.FilePath, Properties.Resources.AppConfig);
+                try
+                {
+                    File.WriteAllBytes(file.FilePath, Properties.Resources.AppConfig);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    return;
+                }
                 file = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 if (!file.HasFile)
                 {
@@ -64,7 +71,7 @@ namespace Installer
             if (appSettings == null)
             {
                 MessageBox.Show(this, "Failed to extract configuration!");
-                Close();
+                Environment.Exit(1);
                 return;
             }
 
@@ -134,14 +141,16 @@ namespace Installer
                 UseShellExecute = false,
             };
 
-            var process = Process.Start(ps);
-            while (!process.WaitForExit(100))
+            using (var process = Process.Start(ps))
             {
-                await Task.Yield();
-            }
-            if (process.ExitCode != 0)
-            {
-                throw new InvalidOperationException($"DepotDownloader exited with code {process.ExitCode}!");
+                while (!process.WaitForExit(100))
+                {
+                    await Task.Yield();
+                }
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException($"DepotDownloader exited with code {process.ExitCode}!");
+                }
             }
         }
 
@@ -244,7 +253,7 @@ namespace Installer
                     {
                         foreach (var depot in depots)
                         {
-                            await DepotDownloader(ddExe, "-app 90 -depot " + depot + " -branch steam_legacy -dir " + installPath);
+                            await DepotDownloader(ddExe, "-app 90 -depot " + depot + " -branch steam_legacy -dir \"" + installPath.TrimEnd('\\') + "\\\\\"");
                         }
 
                         if (game == hlds)
